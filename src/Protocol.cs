@@ -115,10 +115,11 @@ namespace Protocol
             // СлужебнаяИнформация, so a file can be matched to its content. Example:
             // ПФР_УПП_20240131_<guid>.XML.
             String fname = "ПФР_УПП_" + System.DateTime.Today.ToString("yyyyMMdd") + "_" + guid + ".XML";
-            // A backslash is added only when fPath lacks one, so both "C:\out" and "C:\out\" give
+            // A separator is added only when fPath lacks one, so both "C:\out" and "C:\out\" give
             // the same full path. Windows-1251 is used so the Cyrillic names and values are
-            // written as single bytes.
-            XmlTextWriter xWrite = new XmlTextWriter(fPath + (fPath.EndsWith("\\") ? "" : "\\") + fname, Encoding.GetEncoding(1251));
+            // written as single bytes; on .NET its code page comes from CodePagesEncodingProvider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            XmlTextWriter xWrite = new XmlTextWriter(System.IO.Path.Combine(fPath, fname), Encoding.GetEncoding(1251));
 
             xWrite.WriteStartDocument();
 

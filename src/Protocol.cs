@@ -119,75 +119,87 @@ namespace Protocol
             // the same full path. Windows-1251 is used so the Cyrillic names and values are
             // written as single bytes; on .NET its code page comes from CodePagesEncodingProvider.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            XmlTextWriter xWrite = new XmlTextWriter(System.IO.Path.Combine(fPath, fname), Encoding.GetEncoding(1251));
+            String fullName = System.IO.Path.Combine(fPath, fname);
+            XmlTextWriter xWrite = new XmlTextWriter(fullName, Encoding.GetEncoding(1251));
 
-            xWrite.WriteStartDocument();
-
-            xWrite.WriteStartElement("ЭДПФР");
-            // The default namespace comes from ProtocolNamespace, so that setter must be called
-            // before saving.
-            xWrite.WriteAttributeString("xmlns", "", null, _uppNs);
-            xWrite.WriteAttributeString("xmlns", "АФ", null, "http://пф.рф/АФ");
-            xWrite.WriteAttributeString("xmlns", "УПП", null, "http://пф.рф/АФ/УПП/типы");
-
-            xWrite.WriteStartElement("УПП");
-
-            xWrite.WriteStartElement("УПП:ПроверяемыйДокумент");
-            // КодФормы comes from the CodeForm setter.
-            xWrite.WriteAttributeString("КодФормы", _codeForm);
-
-            // Запись имен проверенных файлов
-            foreach (var fName in _files)
+            try
             {
-                xWrite.WriteStartElement("УПП:Файл");
-                xWrite.WriteAttributeString("ИмяФайла", fName);
-                xWrite.WriteEndElement();
-            }
+                xWrite.WriteStartDocument();
 
-            xWrite.WriteEndElement();
+                xWrite.WriteStartElement("ЭДПФР");
+                // The default namespace comes from ProtocolNamespace, so that setter must be called
+                // before saving.
+                xWrite.WriteAttributeString("xmlns", "", null, _uppNs);
+                xWrite.WriteAttributeString("xmlns", "АФ", null, "http://пф.рф/АФ");
+                xWrite.WriteAttributeString("xmlns", "УПП", null, "http://пф.рф/АФ/УПП/типы");
 
-            // Запись проверок
-            foreach (var m in Modules.Keys)
-            {
-                ValidateModule vm = Modules[m];
+                xWrite.WriteStartElement("УПП");
 
-                xWrite.WriteStartElement("УПП:ПроверочныйМодуль");
-                xWrite.WriteAttributeString("Наименование", vm.Name);
-                // Times are written with a fixed pattern and no time zone.
-                xWrite.WriteAttributeString("ДатаВремяНачала", vm.DateBegin.ToString("yyyy-MM-ddTHH:mm:ss"));
-                xWrite.WriteAttributeString("ДатаВремяОкончания", vm.DateEnd.ToString("yyyy-MM-ddTHH:mm:ss"));
-                xWrite.WriteStartElement("УПП:ПроверкаФайлов");
-                foreach (ValidateFile fm in vm.Files)
+                xWrite.WriteStartElement("УПП:ПроверяемыйДокумент");
+                // КодФормы comes from the CodeForm setter.
+                xWrite.WriteAttributeString("КодФормы", _codeForm);
+
+                // Запись имен проверенных файлов
+                foreach (var fName in _files)
                 {
                     xWrite.WriteStartElement("УПП:Файл");
-                    xWrite.WriteAttributeString("ИмяФайла", fm.Name);
-                    xWrite.WriteStartElement("УПП:Результат");
+                    xWrite.WriteAttributeString("ИмяФайла", fName);
+                    xWrite.WriteEndElement();
+                }
 
-                    foreach (ValidateResults vr in fm.Results)
+                xWrite.WriteEndElement();
+
+                // Запись проверок
+                foreach (var m in Modules.Keys)
+                {
+                    ValidateModule vm = Modules[m];
+
+                    xWrite.WriteStartElement("УПП:ПроверочныйМодуль");
+                    xWrite.WriteAttributeString("Наименование", vm.Name);
+                    // Times are written with a fixed pattern and no time zone.
+                    xWrite.WriteAttributeString("ДатаВремяНачала", vm.DateBegin.ToString("yyyy-MM-ddTHH:mm:ss"));
+                    xWrite.WriteAttributeString("ДатаВремяОкончания", vm.DateEnd.ToString("yyyy-MM-ddTHH:mm:ss"));
+                    xWrite.WriteStartElement("УПП:ПроверкаФайлов");
+                    foreach (ValidateFile fm in vm.Files)
                     {
-                        WriteResults(xWrite, vr);
-                    }
+                        xWrite.WriteStartElement("УПП:Файл");
+                        xWrite.WriteAttributeString("ИмяФайла", fm.Name);
+                        xWrite.WriteStartElement("УПП:Результат");
 
+                        foreach (ValidateResults vr in fm.Results)
+                        {
+                            WriteResults(xWrite, vr);
+                        }
+
+                        xWrite.WriteEndElement();
+                        xWrite.WriteEndElement();
+                    }
                     xWrite.WriteEndElement();
                     xWrite.WriteEndElement();
                 }
                 xWrite.WriteEndElement();
+
+                // Запись служебной информации
+                xWrite.WriteStartElement("СлужебнаяИнформация");
+                xWrite.WriteElementString("АФ:GUID", guid);
+                // This is the time of saving and may differ from the date in the file name if saving
+                // crosses midnight.
+                xWrite.WriteElementString("АФ:ДатаВремя", System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
                 xWrite.WriteEndElement();
+
+                xWrite.WriteEndElement();
+
+                xWrite.Flush();
+                xWrite.Close();
             }
-            xWrite.WriteEndElement();
-
-            // Запись служебной информации
-            xWrite.WriteStartElement("СлужебнаяИнформация");
-            xWrite.WriteElementString("АФ:GUID", guid);
-            // This is the time of saving and may differ from the date in the file name if saving
-            // crosses midnight.
-            xWrite.WriteElementString("АФ:ДатаВремя", System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
-            xWrite.WriteEndElement();
-
-            xWrite.WriteEndElement();
-
-            xWrite.Flush();
-            xWrite.Close();
+            catch
+            {
+                // A save that fails part way closes the file and removes it, so no truncated
+                // protocol is left in the folder.
+                xWrite.Close();
+                System.IO.File.Delete(fullName);
+                throw;
+            }
         }
         static void WriteResults(XmlTextWriter wr, ValidateResults results)
         {

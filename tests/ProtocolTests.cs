@@ -95,6 +95,13 @@ namespace Protocol.Tests
             Assert.Equal("12/A/B", errors[0].InnerText);
             Assert.Equal("40/A/C", errors[1].InnerText);
             Assert.Null(outer.SelectSingleNode("УПП:Проверка[@ID='2']/УПП:Ошибки", _ns));
+
+            // A save that fails part way, here on fewer paths than error lines, leaves no file.
+            block.AddResult(new ValidateResult("4", "Без пути", ValidationResultTypes.ERROR, "7;8", "/A"));
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            Assert.Throws<IndexOutOfRangeException>(() => protocol.SaveToFile(folder));
+            Assert.Empty(Directory.GetFiles(folder));
+            Directory.Delete(folder);
         }
 
         [Fact]
